@@ -84,7 +84,7 @@ namespace LecteurCarte {
             catch (System.Exception e)
             {
                 System.Console.WriteLine(e.ToString());
-                return MICA_NON_ERR;
+                return unchecked((short)MICA_ERR_P_INFOS_LECTEUR);
             }
             return MICA_NON_ERR;
         }
@@ -104,7 +104,7 @@ namespace LecteurCarte {
                 
                 // on recupère juste le numéro de série 
                 // sous la forme 3626XXXXXXXXXXXXXXXXXXXXXXXXXXXXX
-                sNumSerie = sNumSerie.Substring(positionDebut);
+                sNumSerie = sNumSerie.Substring(positionDebut, (positionFin < 0 ? sNumSerie.Length : positionFin) - positionDebut);
                 EtatCarteCPS = 1;
 
 
@@ -156,7 +156,7 @@ namespace LecteurCarte {
                 
                 // on recupère juste le numéro de série 
                 // sous la forme 3626XXXXXXXXXXXXXXXXXXXXXXXXXXXXX
-                bufNumSerie = bufNumSerie.Substring(positionDebut) ;
+                bufNumSerie = bufNumSerie.Substring(positionDebut, (positionFin < 0 ? bufNumSerie.Length : positionFin) - positionDebut) ;
 
                 // The length is the character count of the assertion's string form. It is not a
                 // byte count, so a host copying into a byte buffer must allow for the encoding.
@@ -205,7 +205,7 @@ namespace LecteurCarte {
                 
                 // on recupère juste le numéro de série 
                 // sous la forme 3626XXXXXXXXXXXXXXXXXXXXXXXXXXXXX
-                bufNumSerie = bufNumSerie.Substring(positionDebut) ;
+                bufNumSerie = bufNumSerie.Substring(positionDebut, (positionFin < 0 ? bufNumSerie.Length : positionFin) - positionDebut) ;
 
 				// on transforme l'assertion en string
 				nLongueurAssertion = factory.AssertionPS.ToString().Length;

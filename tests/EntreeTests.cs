@@ -8,7 +8,7 @@ using Xunit;
 // LECTEURS_CPS and Entree's factory are process-wide: these tests stay in one class, so none run in parallel.
 public class EntreeTests : IDisposable {
 
-	private const string CARTE = "Lecteur 0;CPS-3626123456789;1234";
+	private const string CARTE = "Lecteur 0;CPS-3626123456789+ G1;1234";
 	private readonly string fichier = Path.GetTempFileName();
 
 	// Inserts the given cards in the stand-in readers and drops the cards read before.
@@ -52,6 +52,10 @@ public class EntreeTests : IDisposable {
 		Assert.Equal(0, Entree.CARTE_ListeLecteurs(ref lecteurs, ref nombre));
 		Assert.Empty(lecteurs);
 		Assert.Equal(0, nombre);
+
+		File.Delete(fichier);
+		Entree.CARTE_Terminer();
+		Assert.Equal(unchecked((short)0xA132), Entree.CARTE_ListeLecteurs(ref lecteurs, ref nombre));
 	}
 
 	[Fact]
@@ -89,6 +93,7 @@ public class EntreeTests : IDisposable {
 		Assert.Equal(0, Entree.CARTE_RecupererAssertionSigneeCPS(ref assertion, ref longueur, ref serie));
 		Assert.Equal(longueurGeneree, longueur);
 		Assert.Equal(assertion.Length, longueur);
+		Assert.Equal("3626123456789", serie);
 
 		XmlDocument doc = new XmlDocument();
 		doc.LoadXml(assertion);
