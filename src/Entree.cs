@@ -127,11 +127,9 @@ namespace LecteurCarte {
 												ref string bufNumSerie)
 		{
 			try{
-                InfoLecteur info;
 
 
 		      List<Cps> Listecps = AssertionFactory.CpsList;
-                info = new InfoLecteur();
 
                List<CarteVitale> ListeVitale =AssertionFactory.VitaleList;
 
@@ -188,10 +186,8 @@ namespace LecteurCarte {
 		{
 			try
 			{
-                InfoLecteur info;
                 
 		       List<Cps> Listecps = AssertionFactory.CpsList;
-                info = new InfoLecteur();
 
                List<CarteVitale> ListeVitale =AssertionFactory.VitaleList;
 
