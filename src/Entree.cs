@@ -76,7 +76,7 @@ namespace LecteurCarte {
                     nl[i].NumLect =((short)i);
                      nl[i].NumCoupleur =((short)i);
 
-                     nl[i].TypeCarte =(short)2;
+                     nl[i].TypeCarte =2;
                 }
 
                 NbListeLecteur = Listecps.Count;
